@@ -1,0 +1,5 @@
+using CLICK.Domain;
+
+namespace CLICK.Application;
+
+public sealed record ReceiptLine(string Name, decimal Quantity, decimal UnitPrice, decimal Discount, decimal Total);

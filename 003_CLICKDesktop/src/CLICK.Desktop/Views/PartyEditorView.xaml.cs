@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CLICK.Desktop.Views;
+
+public partial class PartyEditorView : UserControl
+{
+    public PartyEditorView()
+    {
+        InitializeComponent();
+    }
+}

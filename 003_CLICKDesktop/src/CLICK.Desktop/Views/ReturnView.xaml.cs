@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CLICK.Desktop.Views;
+
+public partial class ReturnView : UserControl
+{
+    public ReturnView()
+    {
+        InitializeComponent();
+    }
+}
