@@ -9,8 +9,7 @@ public class DatabaseTests
     [Fact]
     public async Task Initializer_creates_and_seeds_a_new_database_once()
     {
-        using var data = new TestData();
-        await data.Get<DatabaseInitializer>().InitializeAsync();
+        using var data = await TestData.StartAsync();
         await data.Get<DatabaseInitializer>().InitializeAsync();
 
         await using var db = data.Db();
@@ -25,8 +24,7 @@ public class DatabaseTests
     [Fact]
     public async Task Backup_then_restore_brings_back_the_saved_data()
     {
-        using var data = new TestData();
-        await data.Get<DatabaseInitializer>().InitializeAsync();
+        using var data = await TestData.StartAsync();
         var backups = data.Get<BackupService>();
 
         var file = await backups.CreateBackupAsync("test");
@@ -48,8 +46,7 @@ public class DatabaseTests
     [Fact]
     public async Task Restore_refuses_a_damaged_file()
     {
-        using var data = new TestData();
-        await data.Get<DatabaseInitializer>().InitializeAsync();
+        using var data = await TestData.StartAsync();
         var bad = Path.Combine(data.Paths.Root, "bad.db");
         await File.WriteAllTextAsync(bad, "ceci n'est pas une base");
 

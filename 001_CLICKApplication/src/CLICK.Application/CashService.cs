@@ -53,9 +53,9 @@ public sealed class CashService(IDbContextFactory<ClickDbContext> f, UserSession
         CashSession cs = await db.CashSessions.AsNoTracking().Include(x => x.OpenedBy).Include(x => x.ClosedBy)
             .Include(x => x.ExpensesList).FirstAsync(x => x.Id == sessionId);
         List<Sale> sales = await db.Sales.AsNoTracking().Include(x => x.PaymentMethod)
-            .Where(x => x.CashSessionId == sessionId && x.Status != SaleStatus.Voided).ToListAsync();
+            .Where(x => x.CashSessionId == sessionId && x.Status != SaleStatus.HeldTicket).ToListAsync();
         List<decimal> refunds = await db.SaleReturns.AsNoTracking()
-            .Where(r => r.CashSessionId == sessionId && r.RefundKind == RefundKind.Cash).Select(r => r.RefundAmount).ToListAsync();
+            .Where(r => r.CashSessionId == sessionId && r.RefundKind == PaymentKind.Cash).Select(r => r.RefundAmount).ToListAsync();
         decimal ByKind(PaymentKind k) => sales.Where(x => x.PaymentMethod?.Kind == k).Sum(x => x.Total);
         return new CashSummary(cs, ByKind(PaymentKind.Cash), ByKind(PaymentKind.Card), ByKind(PaymentKind.Other),
             refunds.Sum(), cs.ExpensesList.Sum(e => e.Amount), sales.Count);

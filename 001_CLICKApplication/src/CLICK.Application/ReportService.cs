@@ -23,7 +23,7 @@ public sealed class ReportService : ServiceBase
         IQueryable<Sale> salesQ = db.Sales.AsNoTracking()
             .Include(x => x.User)
             .Include(x => x.Lines)
-            .Where(x => x.Status != SaleStatus.Pending
+            .Where(x => x.Status != SaleStatus.HeldTicket
                      && x.CompletedAt >= period.From && x.CompletedAt < period.To);
         if (userId is not null) salesQ = salesQ.Where(x => x.UserId == userId);
         var sales = await salesQ.ToListAsync();
@@ -118,6 +118,6 @@ public sealed class ReportService : ServiceBase
         var recent = await q.OrderByDescending(x => x.Id).Take(5).ToListAsync();
 
         return new Dashboard(today.NetRevenue, today.GrossProfit, change, today.SalesCount,
-            ProfitsHidden: !full, week.Daily, recent);
+            OwnSalesOnly: !full, week.Daily, recent);
     }
 }

@@ -127,7 +127,7 @@ public sealed class SaleService(IDbContextFactory<ClickDbContext> f, UserSession
 
                 foreach (SaleLine line in sale.Lines)
                     db.ApplyStock(products[line.ProductId], -line.Quantity, StockMovementType.Sale, user.Id, this.Now,
-                        document: sale.Number, unitCost: line.UnitCost, saleId: sale.Id);
+                        reason: sale.Number, unitCost: line.UnitCost, saleId: sale.Id);
                 db.Audit(user.Id, "Vente", $"{sale.Number} — {sale.Total:N2} DA ({method.Name})", this.Now);
                 await db.SaveChangesAsync();
                 await tx.CommitAsync();
@@ -404,7 +404,7 @@ public sealed class SaleService(IDbContextFactory<ClickDbContext> f, UserSession
             if (cancel)
             {
                 sale.Status = SaleStatus.Cancelled;
-                sale.CancelledAt = this.Now;
+                sale.CancelledAt = ret.CreatedAt;
                 sale.CancelledById = user.Id;
                 sale.CancelReason = req.Reason.Trim();
             }
@@ -417,8 +417,8 @@ public sealed class SaleService(IDbContextFactory<ClickDbContext> f, UserSession
             {
                 decimal lc = sale.Lines.First(x => x.Id == rl.SaleLineId).UnitCost;
                 db.ApplyStock(products[rl.ProductId], rl.Quantity,
-                    cancel ? StockMovementType.Cancellation : StockMovementType.Return, user.Id, this.Now,
-                    document: $"{ret.Number} ({sale.Number})", unitCost: lc, saleId: sale.Id, saleReturnId: ret.Id);
+                    cancel ? StockMovementType.SaleCancellation : StockMovementType.CustomerReturn, user.Id, this.Now,
+                    reason: $"{ret.Number} ({sale.Number})", unitCost: lc, saleId: sale.Id, returnId: ret.Id);
             }
             db.Audit(user.Id, cancel ? "Annulation vente" : "Retour", $"{sale.Number} — {ret.RefundAmount:N2} DA — {req.Reason}", this.Now);
             await db.SaveChangesAsync();

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CLICK.Application;
 
-public enum ImportRowStatus { Valid, Error }
-
 public sealed class ImportRow
 {
     public int Line { get; init; }

@@ -57,8 +57,8 @@ public sealed class PurchaseService : ServiceBase
         foreach (var line in purchase.Lines)
         {
             var p = products[line.ProductId];
-            db.ApplyStock(p, line.Quantity, StockMovementType.PurchaseEntry, user.Id, Now,
-                purchase.Number, movementUnitCost: line.UnitCost,
+            db.ApplyStock(p, line.Quantity, StockMovementType.Purchase, user.Id, Now,
+                purchase.Number, unitCost: line.UnitCost,
                 purchaseId: purchase.Id);
             // le prix d'achat d'un produit suit le dernier achat ; le fournisseur reste lié
             p.PurchasePrice = line.UnitCost;

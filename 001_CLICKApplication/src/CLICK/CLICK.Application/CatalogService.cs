@@ -201,7 +201,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         await db.SaveChangesAsync();
 
         if (input.InitialQuantity != 0)
-            DbExtensions.ApplyStock(db, p, input.InitialQuantity, StockMovementType.Initial,
+            DbExtensions.ApplyStock(db, p, input.InitialQuantity, StockMovementType.OpeningStock,
                 user.Id, Now, "Stock initial");
 
         DbExtensions.Audit(db, user.Id, "Création produit", $"{p.Name} — achat {input.PurchasePrice} / vente {input.SalePrice}", Now);
@@ -400,7 +400,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         Session.Require(Permission.ManageCustomers);
         await using var db = await DbAsync();
         return await db.Sales.AsNoTracking().Include(x => x.Lines)
-            .Where(x => x.CustomerId == customerId && x.Status != SaleStatus.Draft)
+            .Where(x => x.CustomerId == customerId && x.Status != SaleStatus.HeldTicket)
             .OrderByDescending(x => x.Id).ToListAsync();
     }
 }

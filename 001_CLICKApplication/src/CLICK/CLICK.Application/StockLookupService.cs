@@ -22,7 +22,7 @@ public sealed class StockLookupService : ServiceBase
     /// le receptionniste scanne l’emballage fournisseur, la ligne d’achat s’ajoute. Lecture seule.</summary>
     public async Task<List<Product>> SearchForPurchaseAsync(string text, int take = 12)
     {
-        Session.Require(Permission.PurchaseCreate);
+        Session.Require(Permission.Purchases);
         if (string.IsNullOrWhiteSpace(text)) return [];
         var pattern = "%" + text.Trim() + "%"; // recherche contenant, insensible à la casse côté SQLite
         await using var db = await DbAsync();
@@ -36,7 +36,7 @@ public sealed class StockLookupService : ServiceBase
     /// et ré-impression du reçu.</summary>
     public async Task<List<Purchase>> SupplierPurchasesAsync(int supplierId)
     {
-        Session.Require(Permission.PurchaseView);
+        Session.Require(Permission.Purchases);
         await using var db = await DbAsync();
         return await db.Purchases.AsNoTracking().Include(p => p.Lines)
             .Where(p => p.SupplierId == supplierId).OrderByDescending(p => p.Id).ToListAsync();

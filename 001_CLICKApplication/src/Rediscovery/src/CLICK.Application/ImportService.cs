@@ -30,7 +30,7 @@ public sealed class ImportService : ServiceBase
     /// <summary>Analyse le fichier sans rien écrire : génère l'aperçu avec statuts.</summary>
     public async Task<List<ImportRow>> PreviewAsync(string path)
     {
-        Session.Require(Permission.ProductsEdit);
+        Session.Require(Permission.ManageProducts);
         var table = Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase)
             ? ReadXlsx(path) : ReadCsv(path);
         if (table.Count < 2) throw new BusinessException("Le fichier ne contient aucune ligne de données.");
@@ -103,7 +103,7 @@ public sealed class ImportService : ServiceBase
     /// <summary>Enregistre les lignes prêtes dans une transaction. Retourne le nombre importé.</summary>
     public async Task<int> CommitAsync(IReadOnlyList<ImportRow> rows)
     {
-        var user = Session.Require(Permission.ProductsEdit);
+        var user = Session.Require(Permission.ManageProducts);
         var ready = rows.Where(r => r.Status == ImportRowStatus.Ok).ToList();
         if (ready.Count == 0) return 0;
 
@@ -143,7 +143,7 @@ public sealed class ImportService : ServiceBase
             await db.SaveChangesAsync();
 
             if (r.Quantity > 0)
-                db.ApplyStock(p, r.Quantity, StockMovementType.InitialStock, user.Id, now: Now, reason: "Importation");
+                db.ApplyStock(p, r.Quantity, StockMovementType.OpeningStock, user.Id, now: Now, reason: "Importation");
         }
         db.Audit(user.Id, "Importation produits", $"{ready.Count} produits", Now);
         await db.SaveChangesAsync();

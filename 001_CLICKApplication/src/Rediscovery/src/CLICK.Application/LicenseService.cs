@@ -66,7 +66,7 @@ public sealed class LicenseService
         var check = LicenseCodec.Validate(content, MachineCode, nowUtc, lastSeen, revoked, PublicKeyPem);
 
         // Pas de licence payante : on retombe dans la période de démonstration.
-        if (check.Status == LicenseStatus.None && TrialDays > 0)
+        if (check.Status == LicenseStatus.Missing && TrialDays > 0)
             check = await TrialAsync(nowUtc, lastSeen);
 
         if (check.IsValid && (lastSeen is null || nowUtc > lastSeen))
@@ -122,11 +122,11 @@ public sealed class LicenseService
         };
 
         if (lastSeen is { } seen && nowUtc < seen.AddHours(-1))
-            return new LicenseCheck(LicenseStatus.ClockSet, data);
+            return new LicenseCheck(LicenseStatus.ClockTampered, data);
 
         return DateOnly.FromDateTime(nowUtc.ToLocalTime()) < data.ExpiryDate
-            ? new LicenseCheck(LicenseStatus.Trial, data)
-            : new LicenseCheck(LicenseStatus.Expired, data);
+            ? new LicenseCheck(LicenseStatus.Valid, data)
+            : new LicenseCheck(LicenseStatus.TrialExpired, data);
     }
 
     /// <summary>Le début de démo est gardé à trois endroits ; le plus ancien l'emporte.</summary>

@@ -29,10 +29,10 @@ public sealed class StockService : ServiceBase
 
         var (delta, type) = op switch
         {
-            StockOperation.Entry when quantity > 0 => (quantity, StockMovementType.Entry),
-            StockOperation.Exit when quantity > 0 => (-quantity, StockMovementType.Exit),
-            StockOperation.Correction when quantity != 0 => (quantity, StockMovementType.Correction),
-            StockOperation.Inventory when quantity >= 0 => (quantity - p.Quantity, StockMovementType.Inventory),
+            StockOperation.Entry when quantity > 0 => (quantity, StockMovementType.Receipt),
+            StockOperation.Exit when quantity > 0 => (-quantity, StockMovementType.Issue),
+            StockOperation.Correction when quantity != 0 => (quantity, StockMovementType.Adjustment),
+            StockOperation.Inventory when quantity >= 0 => (quantity - p.Quantity, StockMovementType.Count),
             _ => throw new BusinessException("Quantité invalide."),
         };
 
@@ -47,7 +47,7 @@ public sealed class StockService : ServiceBase
     public async Task<List<StockMovement>> HistoryAsync(int? productId = null, DateTime? from = null, DateTime? to = null,
         int take = 1000)
     {
-        Session.Require(Permission.Stock);
+        Session.Require(Permission.ViewStock);
         await using var db = await DbAsync();
         var q = db.StockMovements.AsNoTracking().Include(m => m.Product).Include(m => m.User).AsQueryable();
         if (productId.HasValue) q = q.Where(m => m.ProductId == productId);
@@ -67,9 +67,9 @@ public sealed class StockService : ServiceBase
         var alerts = new List<StockAlert>();
         if (cfg.LowStockAlerts)
         {
-            alerts.AddRange(products.Where(p => p.State == StockState.Rupture)
+            alerts.AddRange(products.Where(p => p.State == StockState.Out)
                 .Select(p => new StockAlert(p, "Rupture", "Rupture de stock")));
-            alerts.AddRange(products.Where(p => p.State == StockState.Faible)
+            alerts.AddRange(products.Where(p => p.State == StockState.Low)
                 .Select(p => new StockAlert(p, "Faible", $"Stock faible ({p.Quantity:0.###} ≤ {p.MinStock:0.###})")));
         }
         if (cfg.ExpiryEnabled)
