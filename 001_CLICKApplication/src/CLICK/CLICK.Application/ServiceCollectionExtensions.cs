@@ -25,6 +25,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ReportService>();
         services.AddSingleton<ImportService>();
         services.AddSingleton<LicenseService>();
+        services.AddSingleton<AutoBackupService>();
         // Filet : tout service restant de la bibliothèque est enregistré (un service déjà
         // déclaré est ignoré).
         foreach (var t in typeof(ServiceBase).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && t.IsSubclassOf(typeof(ServiceBase))))

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CLICK.Desktop.ViewModels;
 
 /// <summary>Caisse : ouverture/clôture de session, comparaison au théorique, dépenses, clôture Z.</summary>
-[RequiresPermission(Permission.CashAccess)]
+[RequiresPermission(Permission.ManageCash)]
 public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
 {
     private readonly CashService cash;

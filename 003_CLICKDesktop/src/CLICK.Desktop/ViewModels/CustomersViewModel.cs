@@ -27,7 +27,7 @@ public sealed partial class CustomersViewModel : ViewModelBase, INavigable
     {
         var party = Selected;
         if (party is null) return;
-        if (!Dialogs.Confirm("Supprimer le client", $"Supprimer définitivement « {party.Name} » ?", "Supprimer", dangerous: true)) return;
+        if (!Dialogs.Confirm("Supprimer le client", $"Supprimer définitivement « {party.Name} » ?", "Supprimer", danger: true)) return;
         if (await RunAsync(() => admin.DeleteCustomerAsync(party.Id), "Client supprimé."))
             await RunAsync(() => LoadAsync());
     }
@@ -93,7 +93,7 @@ public sealed partial class CustomersViewModel : ViewModelBase, INavigable
             var sales = await catalog.CustomerHistoryAsync(c.Id);
             if (Selected != c) return;
             foreach (var s in sales) History.Add(s);
-            HistoryTotal = sales.Where(s => s.Status == SaleStatus.Posted).Sum(s => s.Total);
+            HistoryTotal = sales.Where(s => s.Status == SaleStatus.Completed).Sum(s => s.Total);
         }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }
     }

@@ -95,7 +95,7 @@ public sealed partial class EmployeesViewModel : ViewModelBase, INavigable
     private async Task DeleteRoleAsync(Role role)
     {
         if (role.IsSystem) return;
-        if (!Dialogs.Confirm("Supprimer le rôle", $"Supprimer le rôle « {role.Name} » ?", "Supprimer", dangerous: true)) return;
+        if (!Dialogs.Confirm("Supprimer le rôle", $"Supprimer le rôle « {role.Name} » ?", "Supprimer", danger: true)) return;
         if (await RunAsync(() => auth.DeleteRoleAsync(role.Id), "Rôle supprimé.")) await LoadAsync();
     }
 }

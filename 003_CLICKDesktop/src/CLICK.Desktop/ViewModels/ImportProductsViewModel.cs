@@ -112,7 +112,7 @@ public sealed partial class ImportProductsViewModel : DialogViewModelBase
 
     private void UpdateCounts()
     {
-        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ready);
+        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ok);
         ErrorCount = Rows.Count(r => r.Status == ImportRowStatus.Error);
         DuplicateCount = Rows.Count(r => r.Status == ImportRowStatus.Duplicate);
         OnPropertyChanged(nameof(HasRows));

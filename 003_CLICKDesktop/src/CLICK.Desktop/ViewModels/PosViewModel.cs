@@ -67,7 +67,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     public string CashierName => _session.Current?.DisplayName ?? "";
     public event System.Action? FocusScanRequested;
     public bool HasOpenTicket => !Cart.IsEmpty;
-    public bool CanDiscount => _session.Has(Permission.Discounts);
+    public bool CanDiscount => _session.Has(Permission.Discount);
     public bool CanManageCash => _session.Has(Permission.ManageCash);
 
     // ------------------------------------------------------------------
@@ -101,7 +101,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private async Task ReloadCacheAsync()
     {
         _byBarcode.Clear();
-        if (!_session.Has(Permission.SeeCatalog)) return;
+        if (!_session.Has(Permission.ProductsView)) return;
         foreach (var p in await _catalog.SearchProductsAsync(null, take: int.MaxValue))
             foreach (var b in p.Barcodes)
                 _byBarcode[b.Code] = (p, b.PackQuantity);
@@ -196,7 +196,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private async Task UnknownCodeAsync(string code, decimal qty)
     {
         ScanError($"Code inconnu : {code}");
-        if (!_session.Has(Permission.ManageCatalog)) return;
+        if (!_session.Has(Permission.ManageProducts)) return;
         if (!Dialogs.Confirm("Produit inconnu",
                 $"Le code-barres {code} n'existe pas.\nVoulez-vous créer ce produit maintenant ?", "Créer le produit"))
             return;
@@ -282,7 +282,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private void EditDiscount(CartLine line)
     {
         var user = _session.Current!;
-        if (!user.Has(Permission.Discounts)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
+        if (!user.Has(Permission.Discount)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
 
         // Plafond = ce que l'utilisateur peut encore donner sur le ticket (remises déjà accordées déduites).
         var remaining = user.IsOwner ? line.Gross : Math.Min(line.Gross, user.MaxDiscount - (Cart.DiscountTotal - line.Discount));
@@ -407,7 +407,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     {
         if (Cart.IsEmpty) return;
         if (Dialogs.Confirm("Annuler le ticket", "Vider le ticket en cours ? Aucune vente n'a encore été enregistrée.",
-                "Vider le ticket", destructive: true))
+                "Vider le ticket", danger: true))
         {
             Cart.Clear();
             LastScanMessage = null;

@@ -32,8 +32,8 @@ public sealed partial class ProductsViewModel(
     public ObservableCollection<Product> Products { get; } = [];
     public ObservableCollection<CategoryOption> CategoryOptions { get; } = [];
 
-    public bool CanManage => session.Has(Permission.ProductsManage);
-    public bool ShowPurchasePrice => session.Has(Permission.ViewMargins);
+    public bool CanManage => session.Has(Permission.ManageProducts);
+    public bool ShowPurchasePrice => session.Has(Permission.ProfitsView);
     public bool IsOwner => session.Current?.IsOwner ?? false;
     public async Task OnNavigatedToAsync(object? parameter)
     {
@@ -71,7 +71,7 @@ public sealed partial class ProductsViewModel(
     {
         var seq = ++_seq;
         var products = await catalog.SearchProductsAsync(SearchText, SelectedCategory?.Id,
-            includeInactive: StatusFilter != "Active", maxRows: int.MaxValue);
+            includeInactive: StatusFilter != "Active", take: int.MaxValue);
         if (seq != _seq) return;   // un filtre plus récent a déjà démarré
 
         if (StatusFilter == "Inactive")

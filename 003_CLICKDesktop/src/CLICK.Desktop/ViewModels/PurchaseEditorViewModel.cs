@@ -80,7 +80,7 @@ public sealed partial class PurchaseEditorViewModel(
         var hit = await catalog.ScanLookupAsync(code);
         if (hit is not null && hit.Value.Product.IsActive)
         {
-            Add(hit.Value.Product, hit.Value.Pack);
+            Add(hit.Value.Product, hit.Value.Quantity);
             return;
         }
         if (hit is not null)
@@ -92,7 +92,7 @@ public sealed partial class PurchaseEditorViewModel(
         // sending the purchaser off to another screen and back.
         if (!Dialogs.Confirm("Code inconnu",
             $"Aucun produit ne porte le code {code}.\nCréer ce produit maintenant ?",
-            yes: "Créer le produit")) return;
+            okText: "Créer le produit")) return;
         var editor = App.Services.GetRequiredService<ProductEditorViewModel>();
         editor.AllowInitialQuantity = false;
         await editor.LoadAsync(null, code);

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace CLICK.Desktop.ViewModels;
 
-[RequiresPermission(Permission.SuppliersAdmin)]
+[RequiresPermission(Permission.Purchases)]
 public sealed partial class PurchasesViewModel : ViewModelBase, INavigable
 {
     private static readonly Supplier AllSuppliers = new() { Id = 0, Name = "Tous les fournisseurs" };
@@ -81,7 +81,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase, INavigable
                 $"Supprimer définitivement l'achat {p.Number} " +
                 $"({Money.Format(p.Total, "DA")}) ?\n\n" +
                 "Les quantités de cette facture seront retirées du stock.",
-                "Supprimer", destructive: true))
+                "Supprimer", danger: true))
         {
             return;
         }
@@ -100,7 +100,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase, INavigable
     {
         Suppliers.Clear();
         Suppliers.Add(AllSuppliers);
-        foreach (var s in await _catalog.ListSuppliersAsync(activeOnly: true))
+        foreach (var s in await _catalog.ListSuppliersAsync(includeInactive: false))
         {
             Suppliers.Add(s);
         }

@@ -13,7 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace CLICK.Desktop.ViewModels;
 
 /// <summary>Paramètres (PAR-001..007) : boutique, impression, données et sauvegardes, licence.</summary>
-[RequiresPermission(Permission.AdminPanel)]
+[RequiresPermission(Permission.Admin)]
 public sealed partial class SettingsViewModel : ViewModelBase, INavigable
 {
     public const string DefaultPrinter = "Imprimante par défaut de Windows";

@@ -40,14 +40,14 @@ public sealed partial class ShellViewModel : ViewModelBase
         new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sell),
         new("Produits", "\uE7B8", "ProductsViewModel", Permission.ManageProducts),
         new("Stock", "\uE8F1", "StockViewModel", Permission.ViewStock),
-        new("Achats", "\uE719", "PurchasesViewModel", Permission.StockIn),
+        new("Achats", "\uE719", "PurchasesViewModel", Permission.Purchases),
         new("Fournisseurs", "\uE806", "SuppliersViewModel", Permission.ManageSuppliers),
         new("Clients", "\uE716", "CustomersViewModel", Permission.ManageCustomers),
-        new("Rapports", "\uE9D2", "ReportsViewModel", Permission.ViewReports),
+        new("Rapports", "\uE9D2", "ReportsViewModel", Permission.ReportsView),
         new("Employés", "\uE77B", "EmployeesViewModel", null),   // owner only
-        new("Historique", "\uE81C", "HistoryViewModel", Permission.ViewHistory),
+        new("Historique", "\uE81C", "HistoryViewModel", Permission.SaleHistory),
         new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.ManageCash),
-        new("Paramètres", "\uE713", "SettingsViewModel", Permission.ManageSettings),
+        new("Paramètres", "\uE713", "SettingsViewModel", Permission.Admin),
     ];
 
     public ShellViewModel(MainViewModel main, Navigator navigator, UserSession session,

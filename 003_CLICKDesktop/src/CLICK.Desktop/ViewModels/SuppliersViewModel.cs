@@ -1,6 +1,7 @@
 using CLICK.Application;
 using CLICK.Desktop.Services;
 using CLICK.Domain;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CLICK.Desktop.ViewModels;
 

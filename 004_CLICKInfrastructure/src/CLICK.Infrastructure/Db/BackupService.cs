@@ -11,7 +11,7 @@ public sealed class BackupService(AppPaths paths)
     {
         folder ??= paths.BackupsDir;
         Directory.CreateDirectory(folder);
-        var file = Path.Combine(folder, $"click_{DateTime.Now:yyyy-MM-dd_HHmmss}_{label}.db");
+        var file = Path.Combine(folder, $"click_{DateTime.Now:yyyy-MM-dd_HHmmss_fff}_{label}.db");
         Copy(paths.DatabasePath, file);
         var check = await DatabaseInitializer.IntegrityCheckAsync(file);
         if (check != "ok") throw new BusinessException($"La sauvegarde n'a pas pu être vérifiée : {check}");

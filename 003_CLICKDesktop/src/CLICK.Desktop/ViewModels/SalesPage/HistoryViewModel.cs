@@ -16,10 +16,10 @@ public sealed record EmployeeFilter(int? Id, string Name);
 
 /// <summary>
 /// Historique des ventes sur une période jour/semaine/mois/personnalisée, avec recherche.
-/// <see cref="AppRoles.ViewOps"/> porte la page entière ; le filtre employé n'est transmis
+/// <see cref="Permission.SaleHistory"/> porte la page entière ; le filtre employé n'est transmis
 /// que pour les propriétaires. Le détail d'une vente s'ouvre dans un dialogue.
 /// </summary>
-[RequiresPermission(AppRoles.ViewOps)]
+[RequiresPermission(Permission.SaleHistory)]
 public sealed partial class HistoryViewModel(
     SaleService sales, AuthService auth, UserSession session) : ViewModelBase, INavigable
 {

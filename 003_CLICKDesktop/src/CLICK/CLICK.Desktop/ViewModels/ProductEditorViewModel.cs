@@ -49,7 +49,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
     /// <summary>Produit créé/modifié (pour sélection auto au retour).</summary>
     public Product? Saved { get; private set; }
 
-    public async Task LoadAsync(int? productId, string? barcode = null)
+    public async Task LoadAsync(int? productId = null, string? barcode = null)
     {
         _id = productId;
         ExpiryEnabled = (await _settings.GetAsync()).ExpiryEnabled;

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CLICK.Desktop.ViewModels;
 
 /// <summary>Fournisseurs — approvisionnement.</summary>
-[RequiresPermission(Permission.AccessEntities)]
+[RequiresPermission(Permission.ManageSuppliers)]
 public sealed partial class SuppliersViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;

@@ -23,7 +23,7 @@ namespace CLICK.Desktop.ViewModels;
 
 
 /// <summary>Catalogue du stock et suivi des ressources (alertes, historique).</summary>
-[RequiresPermission(Permission.Viewstock)]
+[RequiresPermission(Permission.ViewStock)]
 public sealed partial class StockViewModel :
     ViewModelBase, INavigable
 
@@ -128,10 +128,10 @@ public sealed partial class StockViewModel :
     public System.Collections.ObjectModel.ObservableCollection<MovementRow> Movements { get; }
 
     /// <summary>Le propriétaire voit prix d'achat et valeur.</summary>
-    public bool ShowCost => session.Has(Permission.Viewprofits);
+    public bool ShowCost => session.Has(Permission.ProfitsView);
 
     /// <summary>Ajout, modification, mouvements.</summary>
-    public bool CanEdit => session.Has(Permission.Managestock);
+    public bool CanEdit => session.Has(Permission.StockAdjust);
 
 
     public async Task OnNavigatedToAsync(object? parameter)
@@ -216,7 +216,7 @@ public sealed partial class StockViewModel :
             productId: HistorySelectedOnly ? (Selected?.Id ?? -1) : (int?)null,
             from: HistoryFrom?.Date,
             to: HistoryTo?.Date.AddDays(1),
-            limit: 1000);
+            take: 1000);
 
         Movements.Clear();
         foreach (StockMovement m in rows) Movements.Add(new MovementRow(m));

@@ -67,6 +67,8 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
     private bool TryQuantity(out decimal q)
         => ImportService.TryParseDecimal(QuantityText.Trim().Replace('−', '-'), out q);
 
+    public bool HasPreview => NewQuantity is not null;
+
     /// <summary>Quantité résultant de l'opération, pour l'aperçu dans l'interface.</summary>
     public decimal? NewQuantity
     {

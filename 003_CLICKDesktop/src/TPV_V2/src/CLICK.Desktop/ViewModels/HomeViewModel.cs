@@ -49,10 +49,11 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
     [ObservableProperty] private int _expiring;
     [ObservableProperty] private string _greeting;
 
-    public bool CanSell => _session.Has(Permission.SellFromPos);
+    public bool CanSell => _session.Has(Permission.Sell);
     public bool CanSeeProducts => _session.Has(Permission.ManageProducts);
-    public bool CanSeeStock => _session.Has(Permission.ReceiveStock);
-    public bool CanSeeReports => _session.Has(Permission.ViewReports);
+    public bool CanSeeStock => _session.Has(Permission.ViewStock);
+    public bool CanSeeReports => _session.Has(Permission.ReportsView);
+    public bool ShowProfit => TodayProfit is not null;
 
     /// <summary>« Ventes du jour » (magasin) ou « Mes ventes du jour » (caissier).</summary>
     public string RevenueTitle => OwnSalesOnly ? "Mes ventes du jour" : "Ventes du jour";

@@ -8,7 +8,7 @@ using CLICK.Domain;
 namespace CLICK.Desktop.ViewModels;
 
 /// <summary>Rapports de ventes sur n'importe quelle période, avec exports Excel et PDF.</summary>
-[RequiresPermission(Permission.Reports)]
+[RequiresPermission(Permission.ReportsView)]
 public sealed partial class ReportsViewModel : ViewModelBase, INavigable
 {
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
@@ -33,6 +33,9 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
 
     /// <summary>Vrai quand la période personnalisée est sélectionnée.</summary>
     public bool IsCustom => Kind == PeriodKind.Custom;
+
+    /// <summary>Marges visibles : le rapport les fournit avec le droit correspondant.</summary>
+    public bool ShowProfit => Report?.GrossProfit is not null;
 
     public Task OnNavigatedToAsync(object? parameter) => LoadAsync();
 
