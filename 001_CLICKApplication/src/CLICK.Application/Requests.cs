@@ -41,7 +41,12 @@ public sealed class Cart : INotifyPropertyChanged
     public Guid SaleGuid { get; private set; } = Guid.NewGuid();
     public ObservableCollection<CartLine> Lines { get; } = [];
     public int? HeldSaleId { get; set; }
-    public int? CustomerId { get; set; }
+    private int? _customerId;
+    public int? CustomerId
+    {
+        get => _customerId;
+        set { _customerId = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CustomerId))); }
+    }
 
     public Cart()
     {

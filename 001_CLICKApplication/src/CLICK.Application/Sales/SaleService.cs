@@ -384,7 +384,7 @@ public sealed class SaleService(IDbContextFactory<ClickDbContext> f, UserSession
                 if (rl.Quantity > sl.Quantity - sl.ReturnedQuantity)
                     throw new BusinessException($"Quantité retournée supérieure à la quantité restante pour « {sl.ProductName} ».");
                 decimal rest = sl.Quantity - sl.ReturnedQuantity;
-                decimal alreadyRefunded = Money.Round(sl.LineTotal * sl.ReturnedQuantity / sl.Quantity);
+                decimal alreadyRefunded = (await db.SaleReturnLines.Where(x => x.SaleLineId == sl.Id).Select(x => x.Amount).ToListAsync()).Sum();
                 decimal amount = rl.Quantity == rest
                     ? sl.LineTotal - alreadyRefunded            // on solde le reste : plus de centime fantôme
                     : Money.Round(sl.LineTotal * rl.Quantity / sl.Quantity);
