@@ -48,7 +48,7 @@ public sealed class ReceiptPrinter(SettingsService settings, LicenseService lice
             dialog.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator, title);
             return true;
         }
-        catch (Exception ex) when (ex is PrintSystemException or InvalidOperationException or System.IO.IOException or ArgumentException)
+        catch (Exception ex)
         {
             toasts.Error("Impression impossible : " + ex.Message);
             return false;

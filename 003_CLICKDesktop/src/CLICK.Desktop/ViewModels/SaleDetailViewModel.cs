@@ -82,8 +82,6 @@ public sealed partial class ReturnViewModel(SaleService sales) : DialogViewModel
     public override double DialogWidth => 760;
 
     public ObservableCollection<ReturnLineItem> Items { get; } = [];
-    public IReadOnlyList<ReturnType> Types { get; } = Enum.GetValues<ReturnType>();
-    public IReadOnlyList<PaymentKind> RefundKinds { get; } = Enum.GetValues<PaymentKind>();
 
     [ObservableProperty] private ReturnType _type = ReturnType.Refund;
     [ObservableProperty] private PaymentKind _refundKind = PaymentKind.Cash;
