@@ -25,15 +25,11 @@ public sealed class Navigator(IServiceProvider services, UserSession session, To
 
     public async Task NavigateAsync(Type viewModelType, object? parameter = null)
     {
-        if (viewModelType.GetCustomAttribute<RequiresPermissionAttribute>() is { } required && !session.Has(required.Permission))
-        {
-            var label = PermissionCatalog.Items.FirstOrDefault(i => i.Permission == required.Permission).Label ?? required.Permission.ToString();
-            toasts.Error($"Accès refusé : droit « {label} » requis.");
-            return;
-        }
-        var page = services.GetRequiredService(viewModelType);
+        object page;
         try
         {
+            if (viewModelType.GetCustomAttribute<RequiresPermissionAttribute>() is { } required) session.Require(required.Permission);
+            page = services.GetRequiredService(viewModelType);
             if (page is INavigable navigable) await navigable.OnNavigatedToAsync(parameter);
         }
         catch (BusinessException ex)
