@@ -83,11 +83,20 @@ public class AuthTests : IAsyncLifetime
     [Fact]
     public async Task Employee_rights_come_from_permissions_not_role()
     {
-        var cashier = (await auth.ListRolesAsync()).First(r => r.Name == "Caissier").Id; // can sell
+        var roles = await auth.ListRolesAsync();
+        var cashier = roles.First(r => r.Name == "Caissier").Id; // can sell
         await auth.SaveUserAsync(null, Emp("ali", role: cashier, rights: Permission.ManageProducts));
+        await auth.SaveUserAsync(null, Emp("sami", rights: roles.First(r => r.Name == "Responsable stock").Permissions));
+        await auth.SaveUserAsync(null, Emp("nora"));
+        await data.ProductAsync("Savon", 1, 2);
+        var catalog = data.Get<CatalogService>();
+        foreach (var viewer in new[] { "sami", "nora" }) // « Consulter le catalogue » ou « Vendre »
+        {
+            await auth.LoginAsync(viewer, "pass1");
+            Assert.Single(await catalog.SearchProductsAsync());
+        }
         var me = await auth.LoginAsync("ali", "pass1");
         Assert.False(me.Has(Permission.Sell | Permission.ManageProducts));
-        await data.ProductAsync("Savon", 1, 2);
-        await Assert.ThrowsAsync<PermissionDeniedException>(() => data.Get<CatalogService>().SearchProductsAsync());
+        await Assert.ThrowsAsync<PermissionDeniedException>(() => catalog.SearchProductsAsync());
     }
 }

@@ -30,6 +30,7 @@ public class DatabaseTests
         var file = await backups.CreateBackupAsync("test");
         Assert.Equal("ok", await DatabaseInitializer.IntegrityCheckAsync(file));
         Assert.Equal(file, backups.List().First().FullName);
+        Assert.Equal([file], Directory.GetFiles(Path.GetDirectoryName(file)!)); // ni -wal ni -shm
 
         await using (var db = data.Db())
         {

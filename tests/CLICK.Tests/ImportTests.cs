@@ -47,7 +47,7 @@ public class ImportTests
             var head = Header.Split(';');
             for (var c = 0; c < head.Length; c++) ws.Cell(1, c + 1).Value = head[c];
             ws.Cell(2, 1).Value = "Riz";
-            ws.Cell(2, 6).Value = 80;
+            ws.Cell(2, 6).Value = "1\u202F250,00"; // « 1 250,00 » tel que le donne la culture française
             ws.Cell(2, 7).Value = 120.5;
             ws.Cell(2, 8).Value = 4;
             wb.SaveAs(file);
@@ -55,7 +55,7 @@ public class ImportTests
         var import = d.Get<ImportService>();
 
         var row = Assert.Single(await import.PreviewAsync(file));
-        Assert.Equal((ImportRowStatus.Ok, 80m, 120.5m, 4m), (row.Status, row.PurchasePrice, row.SalePrice, row.Quantity));
+        Assert.Equal((ImportRowStatus.Ok, 1250m, 120.5m, 4m), (row.Status, row.PurchasePrice, row.SalePrice, row.Quantity));
         Assert.Equal(1, await import.CommitAsync([row]));
         await using var db = d.Db();
         Assert.Equal(4m, (await db.Products.SingleAsync(p => p.Name == "Riz")).Quantity);

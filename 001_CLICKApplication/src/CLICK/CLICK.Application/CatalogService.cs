@@ -113,7 +113,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
     public async Task<List<Product>> SearchProductsAsync(
         string? text = null, int? categoryId = null, bool includeInactive = false, int take = 500)
     {
-        Session.Require(Permission.Sell);
+        if (!Session.Has(Permission.ProductsView)) Session.Require(Permission.Sell);
         await using var db = await DbAsync();
 
         var q = db.Products.AsNoTracking()

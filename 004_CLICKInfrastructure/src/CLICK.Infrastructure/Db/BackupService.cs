@@ -41,5 +41,8 @@ public sealed class BackupService(AppPaths paths)
         from.Open();
         to.Open();
         from.BackupDatabase(to);
+        using var journal = to.CreateCommand();
+        journal.CommandText = "PRAGMA journal_mode=DELETE;";
+        journal.ExecuteNonQuery();
     }
 }

@@ -205,7 +205,7 @@ public sealed class ImportService : ServiceBase
     /// <summary>Nombre tolérant aux formats pourris des importations : « DA », espaces de milliers, virgule.</summary>
     public static bool TryParseDecimal(string text, out decimal value)
     {
-        var t = text.Replace(" ", "").Replace("\u00A0", "")
+        var t = text.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "")
                     .Replace("DA", "", StringComparison.OrdinalIgnoreCase)
                     .Replace("DZD", "", StringComparison.OrdinalIgnoreCase);
         if (t.Contains(',') && !t.Contains('.')) t = t.Replace(',', '.');

@@ -53,7 +53,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
     {
         _id = productId;
         ExpiryEnabled = (await _settings.GetAsync()).ExpiryEnabled;
-        _allCategories = await _catalog.ListCategoriesAsync();
+        _allCategories = await _catalog.ListCategoriesAsync(includeInactive: true);
         foreach (var u in await _catalog.ListUnitsAsync()) Units.Add(u);
         foreach (var s in await _catalog.ListSuppliersAsync()) Suppliers.Add(s);
 
@@ -70,7 +70,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
         {
             Name = p.Name; Reference = p.Reference ?? "";
             Brand = p.Brand ?? ""; Description = p.Description ?? "";
-            PurchasePriceText = p.PurchasePrice.ToString("0.##");
+            PurchasePriceText = p.PurchasePrice.ToString("0.####");
             SalePriceText = p.SalePrice.ToString("0.##");
             MinStockText = p.MinStock.ToString("0.###");
             Category = Categories.FirstOrDefault(c => c.Id == p.CategoryId);
