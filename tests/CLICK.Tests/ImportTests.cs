@@ -64,7 +64,7 @@ public class ImportTests
     [Fact]
     public void Decimal_parsing_accepts_local_formats()
     {
-        foreach (var (text, expected) in new[] { ("1 234,50 DA", 1234.50m), ("1,234.50", 1234.50m), ("12.5 DZD", 12.5m) })
+        foreach (var (text, expected) in new[] { ("1 234,50 DA", 1234.50m), ("1,234.50", 1234.50m), ("1.234,50", 1234.50m), ("12.5 DZD", 12.5m) })
             Assert.Equal((true, expected), (ImportService.TryParseDecimal(text, out var v), v));
         Assert.False(ImportService.TryParseDecimal("abc", out _));
     }

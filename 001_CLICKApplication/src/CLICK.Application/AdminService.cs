@@ -195,9 +195,12 @@ public sealed class AdminService : ServiceBase
             throw new BusinessException("Ce mouvement vient d'une vente ou d'un retour : utilisez l'annulation ou le retour depuis l'historique.");
         if (m.PurchaseId.HasValue)
             throw new BusinessException("Ce mouvement vient d'un achat : modifiez ou supprimez l'achat.");
+        var reason = $"Annulation du mouvement #{m.Id}";
+        if (await db.StockMovements.AnyAsync(x => x.Reason == reason))
+            throw new BusinessException("Ce mouvement a déjà été annulé.");
         var product = await db.Products.FirstAsync(x => x.Id == m.ProductId);
         db.ApplyStock(product, -m.Quantity, StockMovementType.Adjustment, owner.Id, this.Now,
-            reason: $"Annulation du mouvement #{m.Id}", unitCost: m.UnitCost);
+            reason: reason, unitCost: m.UnitCost);
         db.Audit(owner.Id, "Annulation mouvement de stock", $"#{m.Id} {product.Name} {-m.Quantity:+0.###;-0.###}", this.Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();

@@ -35,7 +35,9 @@ public sealed class ReceiptPrinter(SettingsService settings, LicenseService lice
         try
         {
             var dialog = new PrintDialog();
-            if (printerName is not null) dialog.PrintQueue = new PrintQueue(new LocalPrintServer(), printerName);
+            using var server = printerName is null ? null : new LocalPrintServer();
+            using var queue = server is null ? null : new PrintQueue(server, printerName!);
+            if (queue is not null) dialog.PrintQueue = queue;
             var pageWidth = widthMm / 25.4 * 96;
             var document = new FlowDocument(new Paragraph(new Run(text)))
             {

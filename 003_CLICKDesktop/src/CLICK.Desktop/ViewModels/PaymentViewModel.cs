@@ -36,7 +36,7 @@ public sealed partial class PaymentViewModel : DialogViewModelBase
     public IReadOnlyList<PaymentMethod> Methods { get; }
     public IReadOnlyList<decimal> QuickAmounts { get; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCash), nameof(Change), nameof(Received))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsCash), nameof(Change), nameof(Received), nameof(IsInsufficient))]
     private PaymentMethod? _selectedMethod;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Change), nameof(Received), nameof(IsInsufficient))]

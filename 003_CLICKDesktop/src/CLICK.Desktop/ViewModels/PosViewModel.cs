@@ -123,7 +123,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     public async Task ScanAsync(string raw)
     {
         var code = raw.Trim();
-        if (code.Length == 0 || !_debouncer.Accept(code, Stopwatch.GetTimestamp() * 10_000_000L / Stopwatch.Frequency)) return;
+        if (code.Length == 0 || !_debouncer.Accept(code, Stopwatch.GetElapsedTime(0).Ticks)) return;
 
         await _scanLock.WaitAsync();
         try

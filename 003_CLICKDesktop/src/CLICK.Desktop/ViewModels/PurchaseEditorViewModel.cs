@@ -29,6 +29,7 @@ public sealed partial class PurchaseEditorViewModel(
     {
         await LoadAsync();
         _editing = purchase;
+        if (purchase.Supplier is { IsActive: false } inactive) Suppliers.Add(inactive); // fournisseur désactivé depuis : gardé
         Supplier = Suppliers.FirstOrDefault(s => s.Id == purchase.SupplierId);
         InvoiceNumber = purchase.InvoiceNumber ?? "";
         Date = purchase.Date;

@@ -11,7 +11,12 @@ public partial class PosView : UserControl
     public PosView()
     {
         InitializeComponent();
-        Loaded += (_, _) => FocusScan();
+        Loaded += (_, _) =>
+        {
+            // réabonné après un Unloaded qui garde le même view-model
+            if (Vm is { } vm) { vm.FocusScanRequested -= FocusScan; vm.FocusScanRequested += FocusScan; }
+            FocusScan();
+        };
 
         DataContextChanged += (_, e) =>
         {

@@ -209,7 +209,10 @@ public sealed class ImportService : ServiceBase
                     .Replace("DA", "", StringComparison.OrdinalIgnoreCase)
                     .Replace("DZD", "", StringComparison.OrdinalIgnoreCase);
         if (t.Contains(',') && !t.Contains('.')) t = t.Replace(',', '.');
-        else if (t.Contains(',') && t.Contains('.')) t = t.Replace(",", ""); // 1,234.50 → 1234.50
+        else if (t.Contains(',') && t.Contains('.'))
+            t = t.LastIndexOf(',') > t.LastIndexOf('.')
+                ? t.Replace(".", "").Replace(',', '.') // 1.234,50 → 1234.50
+                : t.Replace(",", "");                  // 1,234.50 → 1234.50
         return decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
     }
 }

@@ -19,6 +19,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
 
     private int? _id;
     private List<Category> _allCategories = [];
+    private int? _productSubCategoryId;
 
     public ObservableCollection<Category> Categories { get; } = [];
     public ObservableCollection<Category> SubCategories { get; } = [];
@@ -55,11 +56,13 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
         ExpiryEnabled = (await _settings.GetAsync()).ExpiryEnabled;
         _allCategories = await _catalog.ListCategoriesAsync(includeInactive: true);
         foreach (var u in await _catalog.ListUnitsAsync()) Units.Add(u);
-        foreach (var s in await _catalog.ListSuppliersAsync()) Suppliers.Add(s);
+        var suppliers = await _catalog.ListSuppliersAsync(includeInactive: true);
 
         var p = productId is null ? null : await _catalog.GetProductAsync(productId.Value);
+        _productSubCategoryId = p?.SubCategoryId;
         // Catégories principales actives (ou celle du produit) ; sous-catégories filtrées dynamiquement.
         foreach (var c in _allCategories.Where(c => c.ParentId is null && (c.IsActive || c.Id == p?.CategoryId))) Categories.Add(c);
+        foreach (var s in suppliers.Where(s => s.IsActive || s.Id == p?.SupplierId)) Suppliers.Add(s);
 
         if (p is null)
         {
@@ -128,7 +131,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
     {
         SubCategories.Clear();
         if (value is null) return; // aucune catégorie → pas de sous-catégorie
-        foreach (var s in _allCategories.Where(c => c.ParentId == value.Id && c.IsActive)) SubCategories.Add(s);
+        foreach (var s in _allCategories.Where(c => c.ParentId == value.Id && (c.IsActive || c.Id == _productSubCategoryId))) SubCategories.Add(s);
     }
 
     // --------------------------- actions ---------------------------
