@@ -44,9 +44,9 @@ public sealed class ReportService : ServiceBase
         for (var d = period.From.Date; d < period.To && daily.Count < 400; d = d.AddDays(1))
         {
             var day = d;
-            decimal g = sales.Where(x => x.CompletedAt!.Value.Date == day).Sum(x => x.Total);
-            decimal r2 = returns.Where(r => r.CreatedAt.Date == day).Sum(r => r.RefundAmount);
-            daily.Add(new DayPoint(day, g - r2));
+            decimal dayGross = sales.Where(x => x.CompletedAt!.Value.Date == day).Sum(x => x.Total);
+            decimal dayRefunds = returns.Where(r => r.CreatedAt.Date == day).Sum(r => r.RefundAmount);
+            daily.Add(new DayPoint(day, dayGross - dayRefunds));
         }
 
         var allLines = sales.SelectMany(x => x.Lines);

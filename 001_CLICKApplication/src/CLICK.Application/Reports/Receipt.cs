@@ -93,7 +93,7 @@ public sealed record Receipt
     {
         var w = Columns;
         var sb = new StringBuilder();
-        string C(string left, string right) =>
+        string TwoColumns(string left, string right) =>
             left.Length + right.Length + 1 > w
                 ? left[..Math.Max(0, w - right.Length - 1)] + " " + right
                 : left + right.PadLeft(w - left.Length);
@@ -118,7 +118,7 @@ public sealed record Receipt
         }
         else
         {
-            sb.AppendLine(C("Ticket " + Number, Date.ToString("dd/MM/yyyy HH:mm")));
+            sb.AppendLine(TwoColumns("Ticket " + Number, Date.ToString("dd/MM/yyyy HH:mm")));
         }
         sb.AppendLine($"Caissier : {Cashier}");
         if (Customer is not null) sb.AppendLine($"Client : {Customer}");
@@ -127,18 +127,18 @@ public sealed record Receipt
         foreach (var l in Lines)
         {
             sb.AppendLine(l.Name.Length > w ? l.Name[..w] : l.Name);
-            sb.AppendLine(C($"  {l.Quantity:0.###} x {Amount(l.UnitPrice)}", Amount(l.Total + l.Discount)));
-            if (l.Discount > 0) sb.AppendLine(C("  Remise", "-" + Amount(l.Discount)));
+            sb.AppendLine(TwoColumns($"  {l.Quantity:0.###} x {Amount(l.UnitPrice)}", Amount(l.Total + l.Discount)));
+            if (l.Discount > 0) sb.AppendLine(TwoColumns("  Remise", "-" + Amount(l.Discount)));
         }
         sb.AppendLine(Rule);
         if (Discount > 0)
         {
-            sb.AppendLine(C("Sous-total", Amount(Subtotal)));
-            sb.AppendLine(C("Remises", "-" + Amount(Discount)));
+            sb.AppendLine(TwoColumns("Sous-total", Amount(Subtotal)));
+            sb.AppendLine(TwoColumns("Remises", "-" + Amount(Discount)));
         }
-        sb.AppendLine(C("TOTAL", Amount(Total) + " " + Currency));
-        sb.AppendLine(C("Paiement : " + PaymentMethod, Amount(Received)));
-        if (Change > 0) sb.AppendLine(C("Monnaie rendue", Amount(Change)));
+        sb.AppendLine(TwoColumns("TOTAL", Amount(Total) + " " + Currency));
+        sb.AppendLine(TwoColumns("Paiement : " + PaymentMethod, Amount(Received)));
+        if (Change > 0) sb.AppendLine(TwoColumns("Monnaie rendue", Amount(Change)));
         sb.AppendLine(Rule);
         Center(Footer);
         return sb.ToString();

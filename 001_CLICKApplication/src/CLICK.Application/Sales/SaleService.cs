@@ -147,8 +147,8 @@ public sealed class SaleService(IDbContextFactory<ClickDbContext> f, UserSession
         try
         {
             string name = $"V{this.Now.Year}";
-            Counter? c = await db.Counters.AsNoTracking().FirstOrDefaultAsync(x => x.Name == name);
-            return $"{name}-{(c?.Value ?? 0) + 1:D6}";
+            Counter? counter = await db.Counters.AsNoTracking().FirstOrDefaultAsync(x => x.Name == name);
+            return $"{name}-{(counter?.Value ?? 0) + 1:D6}";
         }
         finally { await db.DisposeAsync(); }
     }

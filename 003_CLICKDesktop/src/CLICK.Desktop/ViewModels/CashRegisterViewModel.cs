@@ -174,9 +174,9 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
         return rows;
     }
 
-    public sealed record HistoryRow(CashSession S)
+    public sealed record HistoryRow(CashSession Session)
     {
-        public bool IsShort => S.Difference < 0;
-        public bool IsOver => S.Difference > 0;
+        public bool IsShort => Session.Difference < 0;
+        public bool IsOver => Session.Difference > 0;
     }
 }

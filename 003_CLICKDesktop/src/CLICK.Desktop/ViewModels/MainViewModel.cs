@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Log out: held-bill handling, end session, back to the login screen.</summary>
-    public async Task ShowLoginAsync()
+    public async Task LogoutAsync()
     {
         await services.GetRequiredService<PosViewModel>().HoldForExitAsync();
         auth.Logout();

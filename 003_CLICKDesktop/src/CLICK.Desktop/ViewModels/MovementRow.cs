@@ -9,10 +9,10 @@ using Microsoft.Win32;
 namespace CLICK.Desktop.ViewModels;
 
 /// <summary>Une ligne du grand-livre des mouvements.</summary>
-public sealed record MovementRow(StockMovement M)
+public sealed record MovementRow(StockMovement Movement)
 {
-    public bool IsIn => M.Quantity >= 0m;
-    public string TypeLabel => M.Type switch
+    public bool IsIn => Movement.Quantity >= 0m;
+    public string TypeLabel => Movement.Type switch
     {
         StockMovementType.Sale => "Vente",
         StockMovementType.SaleCancellation => "Annulation de vente",
@@ -23,6 +23,6 @@ public sealed record MovementRow(StockMovement M)
         StockMovementType.Adjustment => "Correction",
         StockMovementType.Count => "Inventaire",
         StockMovementType.OpeningStock => "Stock initial",
-        _ => M.Type.ToString()
+        _ => Movement.Type.ToString()
     };
 }

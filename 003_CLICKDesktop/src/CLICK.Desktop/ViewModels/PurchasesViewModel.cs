@@ -139,9 +139,9 @@ public sealed partial class PurchasesViewModel : ViewModelBase, INavigable
 
     private async Task LoadCoreAsync()
     {
-        var fromUtc = (From?.Date ?? DateTime.MinValue);
-        var toUtc = To?.Date.AddDays(1) ?? DateTime.MaxValue; // borne de fin exclusive
-        var items = await _purchases.ListAsync(fromUtc, toUtc, Supplier?.Id is { } id and > 0 ? id : null);
+        var from = From?.Date ?? DateTime.MinValue;
+        var to = To?.Date.AddDays(1) ?? DateTime.MaxValue; // borne de fin exclusive
+        var items = await _purchases.ListAsync(from, to, Supplier?.Id is { } id and > 0 ? id : null);
         Items.Clear();
         foreach (var p in items)
         {

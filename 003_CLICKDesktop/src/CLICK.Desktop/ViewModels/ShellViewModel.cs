@@ -177,6 +177,6 @@ public sealed partial class ShellViewModel : ViewModelBase
     private async Task LogoutAsync()
     {
         if (!Dialogs.Confirm("Déconnexion", $"Fermer la session de {UserName} ?", "Se déconnecter", false)) return;
-        await _main.ShowLoginAsync();
+        await _main.LogoutAsync();
     }
 }

@@ -107,10 +107,10 @@ public sealed partial class StockViewModel :
         MovementRow? row = SelectedMovement;
         if (row is null) { Toasts.Warning("Sélectionnez un mouvement."); return; }
         if (!Dialogs.Confirm("Annuler le mouvement",
-            $"Annuler ce mouvement ({row.M.Quantity:+0.###;-0.###} sur « {row.M.Product?.Name} ») ?\nUn mouvement inverse sera enregistré.",
+            $"Annuler ce mouvement ({row.Movement.Quantity:+0.###;-0.###} sur « {row.Movement.Product?.Name} ») ?\nUn mouvement inverse sera enregistré.",
             "Annuler le mouvement", danger: true)) return;
 
-        if (await RunAsync(() => admin.ReverseStockMovementAsync(row.M.Id), "Mouvement annulé, stock corrigé."))
+        if (await RunAsync(() => admin.ReverseStockMovementAsync(row.Movement.Id), "Mouvement annulé, stock corrigé."))
         {
             // recalcule le stock affiché sur les quantités corrigées
             await RunAsync(async () =>

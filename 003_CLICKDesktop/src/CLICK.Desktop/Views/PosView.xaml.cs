@@ -69,12 +69,12 @@ public partial class PosView : UserControl
                 vm.ShowHeldCommand.Execute(null); e.Handled = true; break;
             case Key.Escape when searching:
                 vm.SearchText = ""; FocusScan(); e.Handled = true; break;
-            case Key.Delete when !searching && vm.SelectedLine is { } sl:
-                vm.RemoveCommand.Execute(sl); e.Handled = true; break;
-            case Key.Add when !searching && vm.SelectedLine is { } al:
-                vm.IncreaseCommand.Execute(al); e.Handled = true; break;
-            case Key.Subtract when !searching && vm.SelectedLine is { } dl:
-                vm.DecreaseCommand.Execute(dl); e.Handled = true; break;
+            case Key.Delete when !searching && vm.SelectedLine is { } line:
+                vm.RemoveCommand.Execute(line); e.Handled = true; break;
+            case Key.Add when !searching && vm.SelectedLine is { } line:
+                vm.IncreaseCommand.Execute(line); e.Handled = true; break;
+            case Key.Subtract when !searching && vm.SelectedLine is { } line:
+                vm.DecreaseCommand.Execute(line); e.Handled = true; break;
         }
     }
 
