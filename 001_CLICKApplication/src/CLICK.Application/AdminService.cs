@@ -15,7 +15,7 @@ public sealed class AdminService : ServiceBase
     public AdminService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, BackupService backups)
         : base(f, s, c)
     {
-        this.backup = backups;
+        backup = backups;
     }
 
     // ===================== RESET ACTIVITY =====================
@@ -29,7 +29,7 @@ public sealed class AdminService : ServiceBase
     public async Task<string> ResetActivityAsync()
     {
         var owner = Session.RequireOwner();
-        var backupPath = await this.backup.CreateBackupAsync("avant-remise-a-zero");
+        var backupPath = await backup.CreateBackupAsync("avant-remise-a-zero");
 
         await using var db = await DbAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
@@ -45,7 +45,7 @@ public sealed class AdminService : ServiceBase
         await db.AuditEntries.ExecuteDeleteAsync();
         await db.Counters.ExecuteDeleteAsync();
         await db.Products.ExecuteUpdateAsync(u => u.SetProperty(p => p.Quantity, 0m));
-        db.Audit(owner.Id, "Remise à zéro de l'activité", "Sauvegarde préalable : " + Path.GetFileName(backupPath), this.Now);
+        db.Audit(owner.Id, "Remise à zéro de l'activité", "Sauvegarde préalable : " + Path.GetFileName(backupPath), Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return backupPath;
@@ -58,7 +58,7 @@ public sealed class AdminService : ServiceBase
     /// </summary>
     public async Task<Purchase> UpdatePurchaseAsync(int purchaseId, PurchaseRequest req)
     {
-        var owner = this.Session.RequireOwner();
+        var owner = Session.RequireOwner();
         if (req.Lines.Count == 0)
             throw new BusinessException("La facture ne contient aucun produit.");
         if (req.Lines.Any(l => l.Quantity <= 0))
@@ -66,7 +66,7 @@ public sealed class AdminService : ServiceBase
 
         if (req.Lines.Any(l => l.UnitCost < 0))
             throw new BusinessException("Prix d'achat invalide.");
-        await using var db = await this.DbAsync();
+        await using var db = await DbAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
         var purchase = await db.Purchases.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == purchaseId)
             ?? throw new BusinessException("Achat introuvable.");
@@ -78,7 +78,7 @@ public sealed class AdminService : ServiceBase
 
         // 1) Annule l'achat d'origine.
         foreach (var old in purchase.Lines)
-            db.ApplyStock(products[old.ProductId], -old.Quantity, StockMovementType.Adjustment, owner.Id, this.Now,
+            db.ApplyStock(products[old.ProductId], -old.Quantity, StockMovementType.Adjustment, owner.Id, Now,
                 reason: $"Modification achat {purchase.Number} (ancienne ligne)", unitCost: old.UnitCost, purchaseId: purchase.Id);
 
         // 2) Remplace les lignes par la nouvelle saisie et applique.
@@ -94,7 +94,7 @@ public sealed class AdminService : ServiceBase
         foreach (var line in purchase.Lines)
         {
             var product = products[line.ProductId];
-            db.ApplyStock(product, line.Quantity, StockMovementType.Purchase, owner.Id, this.Now,
+            db.ApplyStock(product, line.Quantity, StockMovementType.Purchase, owner.Id, Now,
                 reason: purchase.Number + " (modifié)", unitCost: line.UnitCost, purchaseId: purchase.Id);
             product.PurchasePrice = line.UnitCost;
         }
@@ -104,7 +104,7 @@ public sealed class AdminService : ServiceBase
         purchase.Date = req.Date;
         purchase.Notes = req.Notes?.Trim();
         purchase.Total = purchase.Lines.Sum(l => l.LineTotal);
-        db.Audit(owner.Id, "Modification achat", $"{purchase.Number} — nouveau total {purchase.Total:N2} DA", this.Now);
+        db.Audit(owner.Id, "Modification achat", $"{purchase.Number} — nouveau total {purchase.Total:N2} DA", Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return purchase;
@@ -119,18 +119,18 @@ public sealed class AdminService : ServiceBase
     /// </summary>
     public async Task DeletePurchaseAsync(int purchaseId)
     {
-        var owner = this.Session.RequireOwner();
-        await using var db = await this.DbAsync();
+        var owner = Session.RequireOwner();
+        await using var db = await DbAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
         var purchase = await db.Purchases.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == purchaseId)
             ?? throw new BusinessException("Achat introuvable.");
         var ids = purchase.Lines.Select(l => l.ProductId).Distinct().ToList();
         var products = await db.Products.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id);
         foreach (var line in purchase.Lines)
-            db.ApplyStock(products[line.ProductId], -line.Quantity, StockMovementType.Adjustment, owner.Id, this.Now,
+            db.ApplyStock(products[line.ProductId], -line.Quantity, StockMovementType.Adjustment, owner.Id, Now,
                 reason: "Suppression achat " + purchase.Number, unitCost: line.UnitCost);
         db.Purchases.Remove(purchase);
-        db.Audit(owner.Id, "Suppression achat", $"{purchase.Number} — {purchase.Total:N2} DA", this.Now);
+        db.Audit(owner.Id, "Suppression achat", $"{purchase.Number} — {purchase.Total:N2} DA", Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
     }
@@ -138,8 +138,8 @@ public sealed class AdminService : ServiceBase
     /// <summary>Supprime un produit non engagé dans des ventes/achats. Sinon : le désactiver.</summary>
     public async Task DeleteProductAsync(int productId)
     {
-        var owner = this.Session.RequireOwner();
-        await using var db = await this.DbAsync();
+        var owner = Session.RequireOwner();
+        await using var db = await DbAsync();
         var engaged = await db.SaleLines.AnyAsync(l => l.ProductId == productId)
                       || await db.PurchaseLines.AnyAsync(l => l.ProductId == productId);
         if (engaged)
@@ -148,7 +148,7 @@ public sealed class AdminService : ServiceBase
         var p = await db.Products.FirstOrDefaultAsync(x => x.Id == productId) ?? throw new BusinessException("Produit introuvable.");
         await db.StockMovements.Where(m => m.ProductId == productId).ExecuteDeleteAsync();
         db.Products.Remove(p);
-        db.Audit(owner.Id, "Suppression produit", p.Name, this.Now);
+        db.Audit(owner.Id, "Suppression produit", p.Name, Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
     }
@@ -156,27 +156,27 @@ public sealed class AdminService : ServiceBase
     /// <summary>Supprime un fournisseur non engagé. Sinon : le désactiver.</summary>
     public async Task DeleteSupplierAsync(int supplierId)
     {
-        var owner = this.Session.RequireOwner();
-        await using var db = await this.DbAsync();
+        var owner = Session.RequireOwner();
+        await using var db = await DbAsync();
         if (await db.Purchases.AnyAsync(p => p.SupplierId == supplierId))
             throw new BusinessException("Ce fournisseur a des achats enregistrés : désactivez-le plutôt.");
         var s = await db.Suppliers.FirstOrDefaultAsync(x => x.Id == supplierId) ?? throw new BusinessException("Fournisseur introuvable.");
         await db.Products.Where(p => p.SupplierId == supplierId).ExecuteUpdateAsync(u => u.SetProperty(p => p.SupplierId, (int?)null));
         db.Suppliers.Remove(s);
-        db.Audit(owner.Id, "Suppression fournisseur", s.Name, this.Now);
+        db.Audit(owner.Id, "Suppression fournisseur", s.Name, Now);
         await db.SaveChangesAsync();
     }
 
     /// <summary>Supprime un client non engagé dans des ventes. Sinon : le désactiver.</summary>
     public async Task DeleteCustomerAsync(int customerId)
     {
-        var owner = this.Session.RequireOwner();
-        await using var db = await this.DbAsync();
+        var owner = Session.RequireOwner();
+        await using var db = await DbAsync();
         if (await db.Sales.AnyAsync(s => s.CustomerId == customerId))
             throw new BusinessException("Ce client a des ventes enregistrées : désactivez-le plutôt.");
         var c = await db.Customers.FirstOrDefaultAsync(x => x.Id == customerId) ?? throw new BusinessException("Client introuvable.");
         db.Customers.Remove(c);
-        db.Audit(owner.Id, "Suppression client", c.Name, this.Now);
+        db.Audit(owner.Id, "Suppression client", c.Name, Now);
         await db.SaveChangesAsync();
     }
 
@@ -187,8 +187,8 @@ public sealed class AdminService : ServiceBase
     /// </summary>
     public async Task ReverseStockMovementAsync(int movementId)
     {
-        var owner = this.Session.RequireOwner();
-        await using var db = await this.DbAsync();
+        var owner = Session.RequireOwner();
+        await using var db = await DbAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
         var m = await db.StockMovements.FirstOrDefaultAsync(x => x.Id == movementId) ?? throw new BusinessException("Mouvement introuvable.");
         if (m.SaleId.HasValue || m.ReturnId.HasValue)
@@ -199,9 +199,9 @@ public sealed class AdminService : ServiceBase
         if (await db.StockMovements.AnyAsync(x => x.Reason == reason))
             throw new BusinessException("Ce mouvement a déjà été annulé.");
         var product = await db.Products.FirstAsync(x => x.Id == m.ProductId);
-        db.ApplyStock(product, -m.Quantity, StockMovementType.Adjustment, owner.Id, this.Now,
+        db.ApplyStock(product, -m.Quantity, StockMovementType.Adjustment, owner.Id, Now,
             reason: reason, unitCost: m.UnitCost);
-        db.Audit(owner.Id, "Annulation mouvement de stock", $"#{m.Id} {product.Name} {-m.Quantity:+0.###;-0.###}", this.Now);
+        db.Audit(owner.Id, "Annulation mouvement de stock", $"#{m.Id} {product.Name} {-m.Quantity:+0.###;-0.###}", Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
     }

@@ -36,7 +36,7 @@ public sealed class CashService(IDbContextFactory<ClickDbContext> f, UserSession
     public async Task<CashExpense> AddExpenseAsync(decimal amount, string reason)
     {
         User user = Session.Require(Permission.ManageCash);
-        if (amount <= decimal.Zero) throw new BusinessException("Montant invalide.");
+        if (amount <= 0) throw new BusinessException("Montant invalide.");
         await using ClickDbContext db = await DbAsync();
         CashSession cs = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null)
                          ?? throw new BusinessException("Aucune caisse ouverte.");

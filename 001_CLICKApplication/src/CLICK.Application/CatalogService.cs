@@ -50,7 +50,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         cat.Color = color;
         cat.IsActive = isActive;
 
-        DbExtensions.Audit(db, user.Id, isActive ? "Catégorie enregistrée" : "Catégorie désactivée", name, Now);
+        db.Audit(user.Id, isActive ? "Catégorie enregistrée" : "Catégorie désactivée", name, Now);
         await db.SaveChangesAsync();
         return cat;
     }
@@ -61,7 +61,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         await using var db = await DbAsync();
         var cat = await db.Categories.FirstAsync(x => x.Id == id);
         cat.IsActive = active;
-        DbExtensions.Audit(db, user.Id, active ? "Catégorie réactivée" : "Catégorie désactivée", cat.Name, Now);
+        db.Audit(user.Id, active ? "Catégorie réactivée" : "Catégorie désactivée", cat.Name, Now);
         await db.SaveChangesAsync();
     }
 
@@ -201,10 +201,10 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         await db.SaveChangesAsync();
 
         if (input.InitialQuantity != 0)
-            DbExtensions.ApplyStock(db, p, input.InitialQuantity, StockMovementType.OpeningStock,
+            db.ApplyStock(p, input.InitialQuantity, StockMovementType.OpeningStock,
                 user.Id, Now, "Stock initial");
 
-        DbExtensions.Audit(db, user.Id, "Création produit", $"{p.Name} — achat {input.PurchasePrice} / vente {input.SalePrice}", Now);
+        db.Audit(user.Id, "Création produit", $"{p.Name} — achat {input.PurchasePrice} / vente {input.SalePrice}", Now);
         await db.SaveChangesAsync();
         await tx.CommitAsync();
         return p;
@@ -228,7 +228,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
 
         // Traçabilité des changements de prix
         if (p.SalePrice != input.SalePrice || p.PurchasePrice != input.PurchasePrice)
-            DbExtensions.Audit(db, user.Id, "Changement de prix",
+            db.Audit(user.Id, "Changement de prix",
                 $"{p.Name} : achat {p.PurchasePrice}→{input.PurchasePrice}, vente {p.SalePrice}→{input.SalePrice}", Now);
 
         Apply(p, input);
@@ -248,7 +248,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
                 existing.PackQuantity = c.Quantity;
         }
 
-        DbExtensions.Audit(db, user.Id, "Modification produit", p.Name, Now);
+        db.Audit(user.Id, "Modification produit", p.Name, Now);
         await db.SaveChangesAsync();
         return p;
     }
@@ -260,7 +260,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         var p = await db.Products.FirstAsync(x => x.Id == id);
         p.IsActive = active;
         p.UpdatedAt = Now;
-        DbExtensions.Audit(db, user.Id, active ? "Produit réactivé" : "Produit désactivé", p.Name, Now);
+        db.Audit(user.Id, active ? "Produit réactivé" : "Produit désactivé", p.Name, Now);
         await db.SaveChangesAsync();
     }
 
@@ -355,7 +355,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         supplier.Notes = input.Notes?.Trim();
         supplier.IsActive = input.IsActive;
 
-        DbExtensions.Audit(db, user.Id, "Fournisseur enregistré", supplier.Name, Now);
+        db.Audit(user.Id, "Fournisseur enregistré", supplier.Name, Now);
         await db.SaveChangesAsync();
         return supplier;
     }
@@ -389,7 +389,7 @@ public sealed class CatalogService(IDbContextFactory<ClickDbContext> f, UserSess
         customer.Notes = input.Notes?.Trim();
         customer.IsActive = input.IsActive;
 
-        DbExtensions.Audit(db, user.Id, "Client enregistré", customer.Name, Now);
+        db.Audit(user.Id, "Client enregistré", customer.Name, Now);
         await db.SaveChangesAsync();
         return customer;
     }

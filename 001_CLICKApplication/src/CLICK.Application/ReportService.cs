@@ -6,7 +6,7 @@ namespace CLICK.Application;
 
 public sealed class ReportService : ServiceBase
 {
-    public ReportService(IDbContextFactory<ClickDbContext> f, UserSession s, System.TimeProvider c) : base(f, s, c) { }
+    public ReportService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c) : base(f, s, c) { }
 
     /// <summary>Profits / marges / coûts : fournis seulement avec la permission correspondante.</summary>
     public async Task<SalesReport> BuildAsync(ReportPeriod period)

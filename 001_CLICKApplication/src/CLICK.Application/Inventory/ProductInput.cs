@@ -16,12 +16,12 @@ public sealed record ProductInput
     public int? UnitId { get; init; }
     public int? SupplierId { get; init; }
     public string? PhotoPath { get; init; }
-    public System.DateTime? ExpiryDate { get; init; }
+    public DateTime? ExpiryDate { get; init; }
     public bool IsActive { get; init; } = true;
     /// <summary>Codes-barres à unité (quantité = 1).</summary>
-    public IReadOnlyList<string> Barcodes { get; init; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> Barcodes { get; init; } = Array.Empty<string>();
     /// <summary>Codes-barres de colis (code + quantité par pack).</summary>
-    public IReadOnlyList<PackBarcode> PackBarcodes { get; init; } = System.Array.Empty<PackBarcode>();
+    public IReadOnlyList<PackBarcode> PackBarcodes { get; init; } = Array.Empty<PackBarcode>();
 }
 
 /// <summary>Un code-barres de colis : code + quantité d'articles unitaires par pack.</summary>

@@ -28,7 +28,7 @@ public sealed class DatabaseInitializer
         {
             var pending = (await db.Database.GetPendingMigrationsAsync()).ToList();
             if (pending.Count > 0)
-                await _backups.CreateBackupAsync("avant-migration", null);
+                await _backups.CreateBackupAsync("avant-migration");
         }
 
         await db.Database.MigrateAsync();
@@ -42,7 +42,7 @@ public sealed class DatabaseInitializer
         if (!await db.Roles.AnyAsync())
         {
             db.Roles.AddRange(
-                new Role { Name = "Propriétaire", Permissions = (Permission)131071L, IsSystem = true },
+                new Role { Name = "Propriétaire", Permissions = Permission.All, IsSystem = true },
                 new Role { Name = "Gérant", Permissions = (Permission)122879L, IsSystem = true },
                 new Role { Name = "Caissier", Permissions = (Permission)16515L, IsSystem = true },
                 new Role { Name = "Responsable stock", Permissions = (Permission)126L, IsSystem = true },
