@@ -1,3 +1,7 @@
+using CLICK.Application;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
 namespace CLICK.Desktop.ViewModels;
 
 #region Boîtes de dialogue génériques
@@ -45,11 +49,11 @@ public sealed partial class MessageDialogViewModel(string title, string message,
     public override double DialogWidth => 460;
 
     /// <summary>Confirme.</summary>
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Confirm() => Close(true);
 
     /// <summary>Annule.</summary>
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Cancel() => Close(false);
 }
 
@@ -91,21 +95,21 @@ public sealed partial class PromptDialogViewModel : DialogViewModelBase
     public override double DialogWidth => 480;
 
     /// <summary>Valeur saisie — liée à la zone de saisie.</summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private string value;
 
     /// <summary>Message d'erreur affiché sous le champ.</summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [ObservableProperty]
     private string? error;
 
     /// <summary>Confirme la saisie.</summary>
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Confirm()
     {
         if (required && string.IsNullOrWhiteSpace(Value)) { Error = "Ce champ est obligatoire."; return; }
         if (Numeric)
         {
-            if (!Application.ImportService.TryParseDecimal(Value, out var n) || n < 0m)
+            if (!ImportService.TryParseDecimal(Value, out var n) || n < 0m)
             {
                 Error = "Saisissez un nombre valide.";
                 return;
@@ -116,7 +120,7 @@ public sealed partial class PromptDialogViewModel : DialogViewModelBase
     }
 
     /// <summary>Annule.</summary>
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Cancel() => Close(false);
 }
 

@@ -49,7 +49,7 @@ public sealed partial class HeldSalesViewModel : DialogViewModelBase
         {
             await _sales.DeleteHeldAsync(sale.Id);
             Items.Remove(sale);
-        }, null);
+        });
     }
 
     [RelayCommand]

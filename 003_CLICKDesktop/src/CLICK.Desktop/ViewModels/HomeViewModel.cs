@@ -88,7 +88,7 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
         LowStock = alerts.Count(a => a.Kind == "Faible");
         Expiring = alerts.Count(a => a.Kind == "Péremption");
 
-        OnPropertyChanged("ShowProfit");
+        OnPropertyChanged(nameof(ShowProfit));
         OnPropertyChanged(nameof(RevenueTitle));
 
         await _shell.RefreshAlertsAsync();

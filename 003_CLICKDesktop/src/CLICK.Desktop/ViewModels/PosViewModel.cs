@@ -65,7 +65,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     public bool HasSearchResults => SearchResults.Count > 0;
 
     public string CashierName => _session.Current?.DisplayName ?? "";
-    public event System.Action? FocusScanRequested;
+    public event Action? FocusScanRequested;
     public bool HasOpenTicket => !Cart.IsEmpty;
     public bool CanDiscount => _session.Has(Permission.Discount);
     public bool CanManageCash => _session.Has(Permission.ManageCash);
@@ -287,7 +287,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         // Plafond = ce que l'utilisateur peut encore donner sur le ticket (remises déjà accordées déduites).
         var remaining = user.IsOwner ? line.Gross : Math.Min(line.Gross, user.MaxDiscount - (Cart.DiscountTotal - line.Discount));
         var amount = Dialogs.PromptNumber("Remise", $"{line.Name}\nRemise maximale autorisée : {Money.Format(Math.Max(remaining, 0), Currency)}",
-            $"Montant de la remise (DA)", line.Discount);
+            "Montant de la remise (DA)", line.Discount);
         if (amount is not null)
         {
             if (amount > remaining) Toasts.Error("Remise supérieure à votre plafond autorisé.");
@@ -318,12 +318,11 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         }
 
         var methods = await _sales.PaymentMethodsAsync();
-        var preSettings = await _settings.GetAsync();
-        var payment = new PaymentViewModel(Cart.Total, methods, Currency) { PrintTicket = preSettings.PrintAutomatically };
+        var settings = await _settings.GetAsync();
+        var payment = new PaymentViewModel(Cart.Total, methods, Currency) { PrintTicket = settings.PrintAutomatically };
         if (Dialogs.Show(payment) != true) { FocusScanRequested?.Invoke(); return; }
 
         // Le choix d'impression est mémorisé comme préférence de la caisse.
-        var settings = preSettings;
         if (payment.PrintTicket != settings.PrintAutomatically)
         {
             settings.PrintAutomatically = payment.PrintTicket;

@@ -90,7 +90,7 @@ public sealed partial class ProductsViewModel(
     {
         if (!CanManage) return;
         var vm = App.Services.GetRequiredService<ProductEditorViewModel>();
-        if (!await RunAsync(() => vm.LoadAsync(), null)) return;
+        if (!await RunAsync(() => vm.LoadAsync())) return;
         if (Dialogs.Show(vm) == true) await ReloadAsync();
     }
 
@@ -100,7 +100,7 @@ public sealed partial class ProductsViewModel(
         product ??= Selected;
         if (product is null || !CanManage) return;
         var vm = App.Services.GetRequiredService<ProductEditorViewModel>();
-        if (!await RunAsync(() => vm.LoadAsync(product.Id), null)) return;
+        if (!await RunAsync(() => vm.LoadAsync(product.Id))) return;
         if (Dialogs.Show(vm) == true) await ReloadAsync();
     }
 
@@ -130,7 +130,7 @@ public sealed partial class ProductsViewModel(
     }
 
     [RelayCommand]
-    private Task OpenCategoriesAsync() => shell.GoAsync("CategoriesViewModel");
+    private Task OpenCategoriesAsync() => shell.GoAsync(nameof(CategoriesViewModel));
 
     [RelayCommand]
     private async Task ImportAsync()

@@ -59,7 +59,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
     private Task LoadAsync() => RunAsync(async () =>
     {
         if (IsCustom && CustomFrom > CustomTo)
-            throw new Domain.BusinessException("La date de début doit précéder la date de fin.");
+            throw new BusinessException("La date de début doit précéder la date de fin.");
 
         var period = ReportPeriod.For(Kind, DateTime.Now, CustomFrom, CustomTo);
         var value = await reportService.BuildAsync(period);
@@ -114,10 +114,10 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
         ("Remboursements", Money.Format(r.Refunds, "DA")),
         .. r.GrossProfit is { } profit
             ? new[] { ("Bénéfice brut", Money.Format(profit, "DA")) }
-            : System.Array.Empty<(string, string)>(),
+            : Array.Empty<(string, string)>(),
         .. r.CostOfGoods is { } cost
             ? new[] { ("Coût des marchandises", Money.Format(cost, "DA")) }
-            : System.Array.Empty<(string, string)>(),
+            : Array.Empty<(string, string)>(),
         ("Achats", Money.Format(r.Purchases, "DA")),
         ("Retours", r.ReturnsCount.ToString(Fr)),
         ("Annulations", r.CancellationsCount.ToString(Fr)),

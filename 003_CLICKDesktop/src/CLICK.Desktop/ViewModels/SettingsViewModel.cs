@@ -312,7 +312,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
 
     private Task CheckIntegrityAsync(string file, string label) => RunAsync(async () =>
     {
-        var result = await CLICK.Infrastructure.DatabaseInitializer.IntegrityCheckAsync(file);
+        var result = await DatabaseInitializer.IntegrityCheckAsync(file);
         if (result == "ok") Dialogs.Alert("Intégrité vérifiée", $"{label} : aucune anomalie détectée.", MessageKind.Success);
         else Dialogs.Alert("Fichier endommagé", $"{label} : {result}", MessageKind.Danger);
     });
@@ -381,8 +381,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
     {
         public string Name => File.Name;
         public DateTime Date => File.CreationTime;
-        public string Size => $"{File.Length / 1024.0:0} Ko" is var ko && File.Length < 1_048_576
-            ? ko : $"{File.Length / 1024.0 / 1024.0:0.0} Mo";
+        public string Size => File.Length < 1_048_576
+            ? $"{File.Length / 1024.0:0} Ko" : $"{File.Length / 1024.0 / 1024.0:0.0} Mo";
     }
 
     private ShopSettings? Fail(string message)

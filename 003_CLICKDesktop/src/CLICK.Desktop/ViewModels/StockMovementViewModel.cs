@@ -60,7 +60,7 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
     partial void OnQuantityTextChanged(string value)
     {
         OnPropertyChanged(nameof(NewQuantity));
-        OnPropertyChanged("HasPreview");
+        OnPropertyChanged(nameof(HasPreview));
     }
 
     /// <summary>Quantité saisie analysée. Le signe moins typographique (−) est normalisé.</summary>

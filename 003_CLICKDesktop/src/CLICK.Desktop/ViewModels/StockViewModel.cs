@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 
 using CLICK.Application;
@@ -94,8 +95,8 @@ public sealed partial class StockViewModel :
         this.settings = settings;
         this.session = session;
         this.admin = admin;
-        Items = new System.Collections.ObjectModel.ObservableCollection<Product>();
-        Movements = new System.Collections.ObjectModel.ObservableCollection<MovementRow>();
+        Items = new ObservableCollection<Product>();
+        Movements = new ObservableCollection<MovementRow>();
     }
 
 
@@ -122,10 +123,10 @@ public sealed partial class StockViewModel :
     }
 
     /// <summary>Produits (filtrés).</summary>
-    public System.Collections.ObjectModel.ObservableCollection<Product> Items { get; }
+    public ObservableCollection<Product> Items { get; }
 
     /// <summary>Mouvements du produit sélectionné.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<MovementRow> Movements { get; }
+    public ObservableCollection<MovementRow> Movements { get; }
 
     /// <summary>Le propriétaire voit prix d'achat et valeur.</summary>
     public bool ShowCost => session.Has(Permission.ProfitsView);
