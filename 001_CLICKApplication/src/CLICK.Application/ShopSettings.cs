@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CLICK.Application;
 
-/// <summary>Paramètres de la boutique, clé AppSettings « Shop », au format JSON (C13, C15, C16).</summary>
+/// <summary>Paramètres de la boutique, clé AppSettings « Shop », au format JSON.</summary>
 public sealed class ShopSettings
 {
     public string ShopName { get; set; } = "Mon commerce";
@@ -35,7 +35,7 @@ public sealed class ShopSettings
     public int BackupKeepCount { get; set; } = 30;
     public string? BackupFolder { get; set; }
     public DateTime? LastBackupAt { get; set; }
-    // Catégories masquées de l’accueil (caisse semi-graphique) — masquage de vue, pas des données. (P3)
+    // Catégories masquées de l’accueil (caisse semi-graphique) — masquage de vue, pas des données.
     public List<int> HiddenHomeCategoryIds { get; set; } = [];
 }
 

@@ -18,7 +18,7 @@ public sealed class StockLookupService : ServiceBase
             .Where(p => p.IsActive).OrderBy(p => p.Name).ToListAsync();
     }
 
-    /// <summary>Recherche produit par nom, référence ou code-barres, pour la saisie d’achat (BL-A1) :
+    /// <summary>Recherche produit par nom, référence ou code-barres, pour la saisie d’achat :
     /// le receptionniste scanne l’emballage fournisseur, la ligne d’achat s’ajoute. Lecture seule.</summary>
     public async Task<List<Product>> SearchForPurchaseAsync(string text, int take = 12)
     {
@@ -32,7 +32,7 @@ public sealed class StockLookupService : ServiceBase
             .OrderBy(p => p.Name).Take(take).ToListAsync();
     }
 
-    /// <summary>Historique des achats d’un fournisseur, du plus récent au plus ancien (C4) — recherche
+    /// <summary>Historique des achats d’un fournisseur, du plus récent au plus ancien — recherche
     /// et ré-impression du reçu.</summary>
     public async Task<List<Purchase>> SupplierPurchasesAsync(int supplierId)
     {
@@ -43,5 +43,5 @@ public sealed class StockLookupService : ServiceBase
     }
 }
 
-/// <summary>Produit sous seuil (stock bas) ou péremption proche — alerte légère dans l’accueil (C12).</summary>
+/// <summary>Produit sous seuil (stock bas) ou péremption proche — alerte légère dans l’accueil.</summary>
 public sealed record StockAlert(Product Product, string Kind, string Message);

@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace CLICK.Desktop.ViewModels;
 
-/// <summary>Paramètres (PAR-001..007) : boutique, impression, données et sauvegardes, licence.</summary>
+/// <summary>Paramètres : boutique, impression, données et sauvegardes, licence.</summary>
 [RequiresPermission(Permission.Admin)]
 public sealed partial class SettingsViewModel : ViewModelBase, INavigable
 {
@@ -47,7 +47,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
         this.session = session;
     }
 
-    /// <summary>Remise à zéro de toute l'activité (ADM-007), propriétaire seul.</summary>
+    /// <summary>Remise à zéro de toute l'activité, propriétaire seul.</summary>
     public bool IsOwner => session.Current?.IsOwner ?? false;
 
     [RelayCommand]
